@@ -408,6 +408,20 @@ namespace RenlaBex.AutoTorch
         }
     }
 
+    [HarmonyPatch(typeof(Container), "Awake")]
+    internal static class Container_Awake_Patch
+    {
+        /// <summary>
+        /// Registers a chest only when its network view has a ZDO.
+        /// </summary>
+        private static void Postfix(Container __instance)
+        {
+            ZNetView nv = __instance.GetComponent<ZNetView>();
+            if (nv != null && nv.GetZDO() != null)
+                AutoTorchPlugin.Containers.Add(__instance);
+        }
+    }
+
     [HarmonyPatch(typeof(Fireplace), "GetHoverText")]
     internal static class Fireplace_GetHoverText_Patch
     {
