@@ -2,7 +2,7 @@
  * Keeps fires fuelled from chests. On a timer in Update, Tick goes through the shared Fires list
  * and tops up each fire this client owns with fuel from nearby chests, taking from the nearest
  * chest first. A postfix on Fireplace.Awake fills Fires, and Tick reads chests from the shared
- * Containers list. Before each pass, Tick removes destroyed entries from both lists. The colour
+ * Containers list. Each frame, Update first removes destroyed entries from both lists. The colour
  * hotkey and flame animation run every frame whether or not Enabled is on, and changes to the
  * visual config entries re-apply colours to every tracked fire. A second postfix adds the hotkey
  * hint to fireplace hover text.
@@ -168,6 +168,9 @@ namespace RenlaBex.AutoTorch
 
         private void Update()
         {
+            Fires.RemoveAll(f => f == null);
+            Containers.RemoveAll(c => c == null);
+
             // Each stage has its own try block, so a failure in the hotkey or the animation cannot
             // stop the refuel timer below. These exceptions are logged only when DebugLog is on.
             try
@@ -293,9 +296,6 @@ namespace RenlaBex.AutoTorch
             // on.
             if (OnlyAtNight.Value && !AlwaysLit.Value && !EnvMan.IsNight())
                 return;
-
-            Fires.RemoveAll(f => f == null);
-            Containers.RemoveAll(c => c == null);
 
             long playerId = player.GetPlayerID();
             float radiusSq = Radius.Value * Radius.Value;

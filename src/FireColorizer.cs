@@ -44,11 +44,14 @@ namespace RenlaBex.AutoTorch
         }
 
         /// <summary>
-        /// Colours the lights and flames under the fire, first recording their own colours when
-        /// the fire is first seen. A wood fire keeps its own unless ColorWoodFires is on.
+        /// Colours the lights and flames under the fire, first recording their own colours, and
+        /// forgetting destroyed parts', when the fire is first seen. A wood fire keeps its own
+        /// unless ColorWoodFires is on.
         /// </summary>
         public static void Apply(Fireplace fp, bool firstSeen)
         {
+            if (firstSeen)
+                new List<Component>(_own.Keys).FindAll(k => k == null).ForEach(k => _own.Remove(k));
             bool tint = !IsWoodFire(fp) || AutoTorchPlugin.ColorWoodFires.Value;
             foreach (Light light in fp.GetComponentsInChildren<Light>())
                 light.color = Pick(light, light.color, firstSeen, tint);
