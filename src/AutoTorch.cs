@@ -67,7 +67,7 @@ namespace RenlaBex.AutoTorch
 
         /// <summary>
         /// Shared registries read by Tick and the colouring calls. Entries can become destroyed
-        /// Unity objects, which compare equal to null and are pruned at the start of each Tick.
+        /// Unity objects, which compare equal to null and are pruned in Update every frame.
         /// </summary>
         internal static readonly List<Fireplace> Fires = new List<Fireplace>();
         internal static readonly List<Container> Containers = new List<Container>();
